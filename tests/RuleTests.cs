@@ -67,9 +67,10 @@ namespace HelmetAvatars.Tests
         {
             answers.Enqueue(() => Task.FromResult("a"));
             var cache = Cache();
-            Assert.True(cache.EnterMatch(3, 100));
+            Assert.True(cache.EnterMatch(3, 0));
             cache.Get(7, 0);
             Assert.Equal("display a", cache.Get(7, 0.2));
+            Assert.False(cache.EnterMatch(3, 100));
             Assert.False(cache.EnterMatch(3, 0));
             Assert.False(cache.EnterMatch(3, 100));
             Assert.Empty(released);
