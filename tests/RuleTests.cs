@@ -87,11 +87,11 @@ namespace HelmetAvatars.Tests
         [InlineData(513, 1, 513 * 4)]
         [InlineData(8, 8, 255)]
         [InlineData(-1, 0, 0)]
-        public void AnImageThatDoesNotFitGivesNull(int width, int height, int length)
+        public async Task AnImageThatDoesNotFitGivesNull(int width, int height, int length)
         {
             const ulong id = 76561190000000099;
             SteamFriends.SetLargeAvatar(id, width < 0 ? null : new Image { Width = (uint)width, Height = (uint)height, Data = new byte[length] });
-            Assert.Null(AvatarImage.Request(id).Result);
+            Assert.Null(await AvatarImage.Request(id));
         }
     }
 
