@@ -29,6 +29,16 @@ namespace HelmetAvatars.Tests
         protected static PlayerControllerB Player(Host host, int slot) => host.Round.allPlayerScripts[slot];
         protected static GameObject Plate(Host host, int slot) => Host.Plate(Player(host, slot));
 
+        // What the plug-in's logger wrote to the console while run ran.
+        protected static string LogOf(Action run)
+        {
+            StringWriter log = new();
+            Console.SetOut(log);
+            try { run(); }
+            finally { Console.SetOut(new StreamWriter(Console.OpenStandardOutput()) { AutoFlush = true }); }
+            return log.ToString();
+        }
+
         public void Dispose()
         {
             Application.Quit();
@@ -156,15 +166,12 @@ namespace HelmetAvatars.Tests
             Assert.Equal(64, Host.PlateTexture(Plate(host, 0)).width);
             Application.Quit();
 
-            StringWriter log = new();
-            Console.SetOut(log);
-            try
+            string log = LogOf(() =>
             {
                 host = Start(shaders: "none");
                 host.Run(0.5);
-            }
-            finally { Console.SetOut(new StreamWriter(Console.OpenStandardOutput()) { AutoFlush = true }); }
-            Assert.Single(log.ToString().Split('\n'), line => line.Contains("shaders are unavailable"));
+            });
+            Assert.Single(log.Split('\n'), line => line.Contains("shaders are unavailable"));
             Assert.Null(Plate(host, 0));
         }
 
@@ -198,18 +205,14 @@ namespace HelmetAvatars.Tests
         [Fact]
         public void DiagnosticsLogTheLifecycleWithoutSteamIds()
         {
-            StringWriter log = new();
-            Console.SetOut(log);
-            try
+            string text = LogOf(() =>
             {
                 Host host = Start("[General]\nDiagnostics = true\n");
                 host.Run(0.5);
                 Player(host, 1).isPlayerDead = true;
                 host.Run(0.3);
                 Application.Quit();
-            }
-            finally { Console.SetOut(new StreamWriter(Console.OpenStandardOutput()) { AutoFlush = true }); }
-            string text = log.ToString();
+            });
             foreach (string expected in new[] { "registered", "selected HDRP/Unlit", "attached to helmet in player slot 1", "removed from player slot 1", "Clearing avatar cache" }) Assert.Contains(expected, text);
             Assert.DoesNotContain(First.ToString(), text);
             Assert.DoesNotContain(Second.ToString(), text);
