@@ -32,10 +32,10 @@ namespace HelmetAvatars
         private const double RequestTimeoutSeconds = 15.0;
         private const double RetryDelaySeconds = 10.0;
 
-        private readonly System.Func<ulong, Task<TImage>> request;
-        private readonly System.Func<TImage, TDisplay> createDisplay;
-        private readonly System.Action<TDisplay> releaseDisplay;
-        private readonly System.Action<System.Exception> reportError;
+        private readonly Func<ulong, Task<TImage>> request;
+        private readonly Func<TImage, TDisplay> createDisplay;
+        private readonly Action<TDisplay> releaseDisplay;
+        private readonly Action<Exception> reportError;
         /// <summary>
         /// Null until the first EnterMatch, so that first call always counts as a new round and
         /// wipes; Clear sets it back to null.
@@ -49,10 +49,10 @@ namespace HelmetAvatars
         private readonly Dictionary<ulong, Entry> entries = new Dictionary<ulong, Entry>();
 
         public LobbyAvatars(
-            System.Func<ulong, Task<TImage>> request,
-            System.Func<TImage, TDisplay> createDisplay,
-            System.Action<TDisplay> releaseDisplay,
-            System.Action<System.Exception> reportError)
+            Func<ulong, Task<TImage>> request,
+            Func<TImage, TDisplay> createDisplay,
+            Action<TDisplay> releaseDisplay,
+            Action<Exception> reportError)
         {
             this.request = request;
             this.createDisplay = createDisplay;
@@ -137,7 +137,7 @@ namespace HelmetAvatars
                             entry.Display = createDisplay(image);
                         }
                     }
-                    catch (System.Exception exception)
+                    catch (Exception exception)
                     {
                         reportError(exception);
                     }
@@ -160,7 +160,7 @@ namespace HelmetAvatars
                 {
                     entry.Pending = request(steamId);
                 }
-                catch (System.Exception exception)
+                catch (Exception exception)
                 {
                     reportError(exception);
                     entry.Finished = entry.Attempts >= MaxAttempts;
@@ -202,10 +202,10 @@ namespace HelmetAvatars
             // Exception marks the fault as observed, so it is not raised as an unobserved task
             // exception.
             pending.ContinueWith(
-                completed => { var _ = completed.Exception; },
-                System.Threading.Tasks.TaskContinuationOptions.ExecuteSynchronously
-                    | System.Threading.Tasks.TaskContinuationOptions.NotOnCanceled
-                    | System.Threading.Tasks.TaskContinuationOptions.NotOnRanToCompletion);
+                completed => { _ = completed.Exception; },
+                TaskContinuationOptions.ExecuteSynchronously
+                    | TaskContinuationOptions.NotOnCanceled
+                    | TaskContinuationOptions.NotOnRanToCompletion);
         }
 
         private sealed class Entry
