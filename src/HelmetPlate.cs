@@ -143,16 +143,16 @@ namespace HelmetAvatars
             {
                 if (!meshRenderer.enabled) continue;
                 Matrix4x4 toPlateParent = plateTransform.parent.worldToLocalMatrix * meshRenderer.localToWorldMatrix;
-                Bounds b = meshRenderer.localBounds;
-                Vector3 e = b.extents;
+                Bounds bounds = meshRenderer.localBounds;
+                Vector3 extents = bounds.extents;
                 // Projects each mask renderer's local box onto facing by summing each box axis's
                 // absolute alignment with facing times its half-size; the matrix carries scale. A
                 // box centred 0.19 along facing with projected half-depth 0.02 needs 0.19 + 0.02 +
                 // 0.004 = 0.214.
-                float projectedExtent = Mathf.Abs(Vector3.Dot(toPlateParent.MultiplyVector(Vector3.right), facing)) * e.x +
-                    Mathf.Abs(Vector3.Dot(toPlateParent.MultiplyVector(Vector3.up), facing)) * e.y +
-                    Mathf.Abs(Vector3.Dot(toPlateParent.MultiplyVector(Vector3.forward), facing)) * e.z;
-                float center = Vector3.Dot(toPlateParent.MultiplyPoint3x4(b.center), facing);
+                float projectedExtent = Mathf.Abs(Vector3.Dot(toPlateParent.MultiplyVector(Vector3.right), facing)) * extents.x +
+                    Mathf.Abs(Vector3.Dot(toPlateParent.MultiplyVector(Vector3.up), facing)) * extents.y +
+                    Mathf.Abs(Vector3.Dot(toPlateParent.MultiplyVector(Vector3.forward), facing)) * extents.z;
+                float center = Vector3.Dot(toPlateParent.MultiplyPoint3x4(bounds.center), facing);
                 required = Mathf.Max(required, center + projectedExtent + 0.004f);
             }
             // Moves only along facing, by the shortfall: with standoff 0.198 and required 0.214,
