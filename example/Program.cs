@@ -24,8 +24,10 @@ try
             case "--first-person": firstPerson = true; break;
             default:
                 string[] parts = args[i].Split(':', 'x');
-                if (parts.Length != 3 || int.Parse(parts[1]) < 0 || int.Parse(parts[2]) < 0) throw new FormatException();
-                players.Add((ulong.Parse(parts[0]), int.Parse(parts[1]), int.Parse(parts[2])));
+                if (parts.Length != 3) throw new FormatException();
+                (ulong steamId, int width, int height) = (ulong.Parse(parts[0]), int.Parse(parts[1]), int.Parse(parts[2]));
+                if (width < 0 || height < 0) throw new FormatException();
+                players.Add((steamId, width, height));
                 break;
         }
     }
